@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Xml.XPath;
 using HtmlAgilityPack;
 
 namespace Mivira.HtmlQuery {
@@ -42,15 +43,14 @@ namespace Mivira.HtmlQuery {
             var doc = new HtmlDocument ();
             doc.Load (source);
             foreach (var xpath in xpaths) {
-                var selected = doc.DocumentNode.SelectNodes (xpath);
-                // SelectNodes returns null rather than an empty collection when nothing matches.
-                if (selected != null)
-                    foreach (var node in selected) {
-                        if ((object)node is HtmlAttribute)
-                            Console.WriteLine (Conflate (((HtmlAttribute)(object)node).Value.ToString ()));
-                        else
-                            Console.WriteLine (Conflate (node.InnerText));
-                    }
+                // The navigator, unlike SelectNodes, tells an attribute step from its owning element.
+                foreach (HtmlNodeNavigator item in doc.CreateNavigator ().Select (xpath)) {
+                    object node = item.NodeType == XPathNodeType.Attribute ? item.CurrentNode.Attributes [item.LocalName] : item.CurrentNode;
+                    if ((object)node is HtmlAttribute)
+                        Console.WriteLine (Conflate (((HtmlAttribute)(object)node).Value.ToString ()));
+                    else
+                        Console.WriteLine (Conflate (((HtmlNode)node).InnerText));
+                }
             }
         }
         

@@ -44,6 +44,12 @@ namespace Mivira.HtmlQuery.Tests {
         }
 
         [Fact]
+        public void PrintsTheValueOfASelectedAttribute ()
+        {
+            Assert.Equal ((0, "/x\ny\nX\nY\n", ""), Run ("<a href=\"/x\">X</a><a href=\"y\">Y</a>", "-q", "//a/@href", "-q", "//a"));
+        }
+
+        [Fact]
         public void NoQueryOrTrailingQueryPrintsUsageAndExitsOne ()
         {
             foreach (var args in new [] { new string [0], new [] { "-q", "//p", "-q" } }) {
