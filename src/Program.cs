@@ -46,8 +46,8 @@ namespace Mivira.HtmlQuery {
                 // The navigator, unlike SelectNodes, tells an attribute step from its owning element.
                 foreach (HtmlNodeNavigator item in doc.CreateNavigator ().Select (xpath)) {
                     object node = item.NodeType == XPathNodeType.Attribute ? item.CurrentNode.Attributes [item.LocalName] : item.CurrentNode;
-                    if ((object)node is HtmlAttribute)
-                        Console.WriteLine (Conflate (((HtmlAttribute)(object)node).Value.ToString ()));
+                    if (node is HtmlAttribute)
+                        Console.WriteLine (Conflate (((HtmlAttribute)node).Value));
                     else
                         Console.WriteLine (Conflate (((HtmlNode)node).InnerText));
                 }
