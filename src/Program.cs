@@ -18,7 +18,7 @@ namespace Mivira.HtmlQuery {
         static string Conflate (string text)
         {
             var builder = new StringBuilder ();
-            var lastLineBroke = false;
+            var afterNonSpace = false;
             var trimmedText = text.Trim ();
             // Characters below 32 are dropped. The first control character after a non-space
             // character becomes one space, so "foo\r\nbar" becomes "foo bar" and a tab counts as a
@@ -28,11 +28,11 @@ namespace Mivira.HtmlQuery {
                 if (c >= 32) {
                     // A plain space clears the flag, so control characters after a space add no
                     // second space.
-                    lastLineBroke = (c > 32);
+                    afterNonSpace = (c > 32);
                     builder.Append (c);
-                } else if (lastLineBroke) {
+                } else if (afterNonSpace) {
                     builder.Append (' ');
-                    lastLineBroke = false;
+                    afterNonSpace = false;
                 }
             }
             return builder.ToString ();
